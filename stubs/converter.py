@@ -51,7 +51,7 @@ def main():
         return 1
     if args.progress and not done: say("[progress:100]")
     yes = lambda flag: "yes" if flag else "no"
-    record = ("Plain-text record of the converter stand-in; this is not AAF.\n" + "timeline: %s\nsize: %d\nsha256: %s\nmode: %s\nfull source: %s\nmono layout: %s\nhandles: %s\n"
+    record = ("Plain-text record of the converter stand-in; this is not AAF.\ntimeline: %s\nsize: %d\nsha256: %s\nmode: %s\nfull source: %s\nmono layout: %s\nhandles: %s\n"
               % (os.path.basename(args.drt), done, digest.hexdigest(), args.mode, yes(args.full_source), yes(args.mono_layout), args.handles))
     say("[stage:encoding]")
     try:

@@ -29,10 +29,12 @@ public sealed class ConverterWindowTests : IDisposable {
     public void Dispose() { timer.Dispose(); window.Dispose(); Directory.Delete(folder, true); }
 
     private static readonly Action<Form> Cancel = delegate(Form dialog) { dialog.CancelButton.PerformClick(); };
-    private static Action<Form> Type(string text) { return delegate(Form dialog) { Descendants(dialog).OfType<TextBox>().Concat<Control>(Descendants(dialog).OfType<ComboBox>().Where(box => box.DropDownStyle == ComboBoxStyle.DropDown)).First().Text = text; dialog.AcceptButton.PerformClick(); }; }
+    // The activation dialog has one TextBox; Mono's file dialog takes its file name in an editable ComboBox.
+    private static Action<Form> Type(string text) { return delegate(Form dialog) { Descendants(dialog).First(control => control is TextBox || (control as ComboBox)?.DropDownStyle == ComboBoxStyle.DropDown).Text = text; dialog.AcceptButton.PerformClick(); }; }
     private static IEnumerable<Control> Descendants(Control parent) { return parent.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(Descendants(child))); }
-    private T Get<T>(string name) { return (T)typeof(ConverterWindow).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(window); }
-    private void Set(string name, object value) { typeof(ConverterWindow).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(window, value); }
+    private static FieldInfo Field(string name) { return typeof(ConverterWindow).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance); }
+    private T Get<T>(string name) { return (T)Field(name).GetValue(window); }
+    private void Set(string name, object value) { Field(name).SetValue(window, value); }
     private object Call(string name, params object[] arguments) { return typeof(ConverterWindow).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).Invoke(window, arguments); }
     private string Status { get { return Get<Label>("status").Text; } }
     private bool Running { get { return Get<bool>("running"); } }
@@ -41,10 +43,12 @@ public sealed class ConverterWindowTests : IDisposable {
     private Control Units { get { return Get<NumericUpDown>("handles").Parent.Controls[1]; } }
 
     private static void Pump(Func<bool> done) { DateTime stop = DateTime.Now.AddSeconds(30); while (!done()) { Assert.True(DateTime.Now < stop, "timed out"); Application.DoEvents(); Thread.Sleep(10); } }
-    private void Start(params Action<Form>[] replies) { foreach (var reply in replies) answers.Enqueue(reply); window.Show(); Pump(() => answers.Count == 0 && !Running); }
+    // Queues the dialog answers, does what opens the dialogs, and waits until all are answered and the task has ended.
+    private void Answer(Action open, Action<Form>[] replies) { foreach (var reply in replies) answers.Enqueue(reply); open(); Pump(() => answers.Count == 0 && !Running); }
+    private void Start(params Action<Form>[] replies) { Answer(window.Show, replies); }
     // The licence stays refused: the test sets the window's own flag, and a cancelled dialog brings Convert in line with it.
     private void StartActivated() { Start(Cancel); Set("activated", true); Click(Activate, Cancel); }
-    private void Click(Control button, params Action<Form>[] replies) { foreach (var reply in replies) answers.Enqueue(reply); ((IButtonControl)button).PerformClick(); Pump(() => answers.Count == 0 && !Running); }
+    private void Click(Control button, params Action<Form>[] replies) { Answer(((IButtonControl)button).PerformClick, replies); }
     private void Drop(params string[] files) { typeof(Control).GetMethod("OnDragDrop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(window, new object[] { new DragEventArgs(new DataObject(DataFormats.FileDrop, files), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy) }); }
     private string Timeline(string name) { string path = Path.Combine(folder, name); File.WriteAllText(path, "timeline " + name); return path; }
 
