@@ -184,10 +184,9 @@ internal sealed class ConverterWindow : Form {
     private void AppendLine(string line) { if (line == null || IsDisposed) return; BeginInvoke(new Action(delegate { int value; if (line.StartsWith("[progress:", StringComparison.Ordinal) && line.EndsWith("]", StringComparison.Ordinal) && Int32.TryParse(line.Substring("[progress:".Length, line.Length - "[progress:".Length - 1), NumberStyles.None, CultureInfo.InvariantCulture, out value) && value >= progressValue && value <= 100) SetProgress(value); else if (line == "[stage:encoding]") status.Text = L("Writing AAF…", "Kuriamas AAF…"); else if (line == "[stage:verify]") status.Text = L("Verifying AAF…", "Tikrinamas AAF…"); else log.AppendText(line + Environment.NewLine); })); }
     private void SetProgress(int value) { progressValue = value; percent.Text = value.ToString(CultureInfo.InvariantCulture) + "%"; progress.AccessibleDescription = percent.Text; progress.Invalidate(); }
     /// <summary>
-    /// Index 4 is Linked, which has no handles. The value -1 shows up while the item list is being
-    /// rebuilt.
+    /// Linked has no handles. The value -1 shows up while the item list is being rebuilt.
     /// </summary>
-    private bool HandlesEditable() { return exportMode.SelectedIndex >= 0 && exportMode.SelectedIndex != 4; }
+    private bool HandlesEditable() { return exportMode.SelectedIndex >= 0 && exportMode.SelectedIndex != (int)ExportMode.Linked; }
     private static bool IsFullSource(ExportMode mode) { return mode == ExportMode.MonoFullSource || mode == ExportMode.EmbeddedFullSource; }
     /// <summary>
     /// The code goes to the converter on stdin, not in the argument list. Stdout and stderr are
